@@ -13,6 +13,11 @@ internal static partial class DynBlocks {
     private static bool Connected(ACadSharp.Objects.Evaluations.EvalConnection c) => c != null && c.Id >= 0 && !string.IsNullOrWhiteSpace(c.Name);
     private static object Connection(ACadSharp.Objects.Evaluations.EvalConnection c) => Connected(c) ? new { id = c.Id, name = c.Name } : null;
     private static ACadSharp.Objects.Evaluations.EvalConnection FirstConnection(ACadSharp.Objects.Evaluations.EvalConnection x, ACadSharp.Objects.Evaluations.EvalConnection y) => Connected(x) ? x : Connected(y) ? y : null;
+    /// <summary>
+    /// Returns the dictionary's entry of that name as T, or null when the dictionary is null, has no
+    /// entry of that name or holds another type there.
+    /// </summary>
+    private static T Entry<T>(ACadSharp.Objects.CadDictionary dictionary, string name) where T : class => dictionary != null && dictionary.EntryNames.Contains(name) ? dictionary[name] as T : null;
     private static object ValueSet(ACadSharp.Objects.Evaluations.ParameterValueSet set) => set == null ? null : new { type = set.Type.ToString(), min = set.Minimum, max = set.Maximum, inc = set.Increment, values = set.AllowedValues };
     /// <summary>
     /// Returns the direction from first to second in radians, in the range (-π, π]. It returns null

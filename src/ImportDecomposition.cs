@@ -30,7 +30,7 @@ internal static partial class ImportDecomposition
                 // A region without ACIS data cannot be reported, so it is listed as unresolved
                 // instead.
                 if (e is Region { AcisData: null or { Length: 0 } })
-                    unresolved.Add(new { layout = block.Name, type = "REGION", handle = 1 });
+                    unresolved.Add(new { layout = block.Name, type = "REGION", handle = e.Handle.ToString("X") });
 
                 if (e is Region { AcisData: { Length: > 0 } } region)
                     regions.Add(new
@@ -57,7 +57,7 @@ internal static partial class ImportDecomposition
                     catch (Exception ex)
                     {
                         warnings.Add($"TABLE {table.Handle:X}: cannot decompose ({ex.Message})");
-                        unresolved.Add(new { layout = block.Name, type = "ACAD_TABLE", handle = 1 });
+                        unresolved.Add(new { layout = block.Name, type = "ACAD_TABLE", handle = table.Handle.ToString("X") });
                     }
             }
         }
@@ -108,6 +108,44 @@ internal static partial class ImportDecomposition
         // it replaces.
         insert.MatchProperties(table);
         return insert;
+    }
+
+    private static void BuildCells(TableEntity table, BlockRecord record)
+    {
+        // The insertion point is the table's top-left corner, so rows run down from y = 0 and
+        // columns run right from x = 0. Every row and column edge becomes one grid line.
+        PendingBlock b = new PendingBlock { block = record };
+        double width = table.Columns.Sum(c => c.Width);
+        double height = table.Rows.Sum(r => r.Height);
+        double y = 0;
+        AddLine(0, 0, width, 0, ref b);
+        foreach (TableEntity.Row row in table.Rows)
+        {
+            double x = 0;
+            for (int i = 0; i < row.Cells.Count && i < table.Columns.Count; i++)
+            {
+                // A non-empty cell gets one text at its own height, centred in the row's height and
+                // set in from the cell's left edge by the same margin.
+                TableEntity.Cell cell = row.Cells[i];
+                double margin = (row.Height - cell.TextHeight) / 2;
+                if (!string.IsNullOrEmpty(cell.Text))
+                    b.block.Entities.Add(new TextEntity
+                    {
+                        Value = cell.Text, Height = cell.TextHeight, InsertPoint = new XYZ(x + margin, y - row.Height + margin, 0)
+                    });
+                x += table.Columns[i].Width;
+            }
+            y -= row.Height;
+            AddLine(0, y, width, y, ref b);
+        }
+
+        double left = 0;
+        AddLine(0, 0, 0, -height, ref b);
+        foreach (TableEntity.Column column in table.Columns)
+        {
+            left += column.Width;
+            AddLine(left, 0, left, -height, ref b);
+        }
     }
 
     private static void AddLine(double x0, double y0, double x1, double y1, ref PendingBlock b) =>
