@@ -22,10 +22,9 @@ namespace ACadSharp
         AC1032,
     }
 
+    /// <summary>DXF 370: a width in hundredths of a millimetre, or a negative special value.</summary>
     public enum LineWeightType : short
     {
-        Default = -3,
-        ByBlock = -2,
         ByLayer = -1,
     }
 

@@ -234,15 +234,10 @@ namespace ACadSharp.Entities
         }
     }
 
+    /// <summary>DXF 70 of a spline: 1 closed, 2 periodic, 4 rational, 8 planar, 16 linear.</summary>
     [Flags]
     public enum SplineFlags
     {
-        None = 0,
-        Closed = 1,
-        Periodic = 2,
-        Rational = 4,
-        Planar = 8,
-        Linear = 16,
     }
 
     public class Spline : Entity
