@@ -372,12 +372,11 @@ namespace ACadSharp.Entities
 
         internal override bool Read(int code, string value, DxfReader reader)
         {
-            Row row = Rows.FirstOrDefault(r => r.Cells.Count < Columns.Count);
             if (DxfReader.Pt(HorizontalDirection, code, 11, value) is XYZ direction) HorizontalDirection = direction;
             else if (code == 141) Rows.Add(new Row { Height = DxfReader.D(value) });
             else if (code == 142) Columns.Add(new Column { Width = DxfReader.D(value) });
             // Each 171 starts the next cell in row order.
-            else if (code == 171 && row != null) row.Cells.Add(cell = new Cell());
+            else if (code == 171 && Rows.FirstOrDefault(r => r.Cells.Count < Columns.Count) is Row row) row.Cells.Add(cell = new Cell());
             else if (code == 1 && cell != null) cell.Text = value;
             else if (code == 140 && cell != null) cell.TextHeight = DxfReader.D(value);
             else return base.Read(code, value, reader);
@@ -401,7 +400,10 @@ namespace ACadSharp.Entities
 
     public class Region : Entity
     {
-        public byte[] AcisData { get; set; }
+        private readonly List<byte> data = new List<byte>();
+
+        /// <summary>The ACIS data read, or null when there is none.</summary>
+        public byte[] AcisData => data.Count > 0 ? data.ToArray() : null;
         public bool IsBinaryAcisData { get; set; }
         public override string ObjectName => "REGION";
         internal override string Subclass => "AcDbModelerGeometry";
@@ -412,25 +414,26 @@ namespace ACadSharp.Entities
         internal override bool Read(int code, string value, DxfReader reader)
         {
             // Each 1 is a SAT line, each 3 continues the line before it; 310 holds binary data in hex.
-            byte[] data = code == 310 ? Convert.FromHexString(value)
-                : code == 1 || code == 3 ? Encoding.UTF8.GetBytes((code == 1 && AcisData?.Length > 0 ? "\n" : "") + Sat(value))
+            byte[] bytes = code == 310 ? Convert.FromHexString(value)
+                : code == 1 || code == 3 ? Encoding.UTF8.GetBytes((code == 1 && data.Count > 0 ? "\n" : "") + Sat(value))
                 : null;
-            if (data == null) return base.Read(code, value, reader);
+            if (bytes == null) return base.Read(code, value, reader);
             IsBinaryAcisData = code == 310;
-            AcisData = (AcisData ?? Array.Empty<byte>()).Concat(data).ToArray();
+            data.AddRange(bytes);
             return true;
         }
 
         internal override void WriteBody(DxfOut output)
         {
-            if (AcisData == null) return;
+            byte[] acis = AcisData;
+            if (acis == null) return;
             if (IsBinaryAcisData)
             {
-                for (int i = 0; i < AcisData.Length; i += 127)
-                    output.Add(310, Convert.ToHexString(AcisData, i, Math.Min(127, AcisData.Length - i)));
+                for (int i = 0; i < acis.Length; i += 127)
+                    output.Add(310, Convert.ToHexString(acis, i, Math.Min(127, acis.Length - i)));
                 return;
             }
-            foreach (string line in Encoding.UTF8.GetString(AcisData).Split('\n'))
+            foreach (string line in Encoding.UTF8.GetString(acis).Split('\n'))
                 for (int i = 0; i == 0 || i < line.Length; i += 255)
                     output.Add(i == 0 ? 1 : 3, Sat(line.Substring(i, Math.Min(255, line.Length - i))));
         }

@@ -193,7 +193,6 @@ namespace ACadSharp.IO
             if (o is not SortEntitiesTable) o.Extra = body;
             Doc.Register(o);
             Doc.Objects.Add(o);
-            handles[o.Handle] = o;
         }
 
         /// <summary>
