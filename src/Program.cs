@@ -110,7 +110,7 @@ class Program
                     total.Stop();
                     timings["csharp_total"] = total.Elapsed.TotalMilliseconds;
                     var unsupportedMessage = "Entity types not writable by this engine: " + string.Join(", ", unsupported);
-                    Console.WriteLine(System.Text.Json.JsonSerializer.Serialize(new { ok = true, message = unsupportedMessage, inputCount, unwrittable, unsupported, warnings, engineVersion, engine, timings }));
+                    Console.WriteLine(System.Text.Json.JsonSerializer.Serialize(new { ok = false, message = unsupportedMessage, inputCount, unwrittable, unsupported, warnings, engineVersion, engine, timings }));
                     return 1;
                 }
             }
@@ -192,7 +192,7 @@ class Program
                 var failureMessage = "Entity count changed during output verification:";
                 // On failure the output counts are grouped by type name, so they can be compared
                 // against the unwrittable counts from the input.
-                Console.WriteLine(System.Text.Json.JsonSerializer.Serialize(new { ok = true, message = failureMessage, inputCount, outputCount = output.Entities.Count, unwrittable, directBlockRefs, objectCounts = output.Entities.GroupBy(e => e.GetType().Name).ToDictionary(g => g.Key, g => g.Count()), warnings, engineVersion, engine, timings }));
+                Console.WriteLine(System.Text.Json.JsonSerializer.Serialize(new { ok = false, message = failureMessage, inputCount, outputCount = output.Entities.Count, unwrittable, directBlockRefs, objectCounts = output.Entities.GroupBy(e => e.GetType().Name).ToDictionary(g => g.Key, g => g.Count()), warnings, engineVersion, engine, timings }));
                 return 1;
             }
             total.Stop();
@@ -204,7 +204,7 @@ class Program
         {
             total.Stop();
             timings["csharp_total"] = total.Elapsed.TotalMilliseconds;
-            Console.WriteLine(System.Text.Json.JsonSerializer.Serialize(new { ok = true, message = error.Message, engineVersion, engine, timings, warnings }));
+            Console.WriteLine(System.Text.Json.JsonSerializer.Serialize(new { ok = false, message = error.Message, engineVersion, engine, timings, warnings }));
             return 1;
         }
 

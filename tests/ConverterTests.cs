@@ -78,6 +78,7 @@ public class ConverterTests
         (int exit, JsonElement json, _) = Run(Out(input), Out(output), version);
         Assert.Equal(1, exit);
         Assert.Equal(message, json.GetProperty("message").GetString());
+        Assert.False(json.GetProperty("ok").GetBoolean());
     }
 
     [Theory]
@@ -119,6 +120,7 @@ public class ConverterTests
     {
         (int exit, JsonElement json, _) = Run(Drawing("0|REGION|5|B1|0|ACAD_TABLE|5|A1|141|1|142|1"), Out("out.dxf"), "2018");
         Assert.Equal(1, exit);
+        Assert.False(json.GetProperty("ok").GetBoolean());
         Assert.Equal(new[] { "Region", "TableEntity" }, json.GetProperty("unsupported").EnumerateArray().Select(e => e.GetString()));
         Assert.False(File.Exists(Out("out.dxf")));
     }
@@ -265,6 +267,7 @@ public class ConverterTests
         (int exit, JsonElement json, _) = Run(Drawing("0|LINE|11|1|0|ACAD_TABLE|5|A1|141|1|142|1"), Out("out.dwg"), "2018");
         Assert.Equal(1, exit);
         Assert.Equal("Entity count changed during output verification:", json.GetProperty("message").GetString());
+        Assert.False(json.GetProperty("ok").GetBoolean());
         Assert.Equal((2, 1), (json.GetProperty("inputCount").GetInt32(), json.GetProperty("outputCount").GetInt32()));
     }
 }
