@@ -166,7 +166,7 @@ internal static class LineSplit
             }
         }
 
-        M("split_select");
+        Lap("split_select");
         int selected = lines + circles + arcs + polylines + splines;
         // Nothing is written or removed below the threshold, so the file is absent and the
         // document is unchanged.
@@ -177,7 +177,7 @@ internal static class LineSplit
         (int Layer, int LineType)[] ids = new (int, int)[entities.Count];
         for (int i = 0; i < entities.Count; i++)
             if (state[i] != None)
-                ids[i] = (Str(entities[i].Layer.Name), Str(entities[i].LineType.Name));
+                ids[i] = (StringId(entities[i].Layer.Name), StringId(entities[i].LineType.Name));
 
         // Layout: magic number, counts, string table, then every handle with its kind byte.
         // Records follow grouped by kind in document order. Polyline and spline records come
@@ -287,7 +287,7 @@ internal static class LineSplit
             }
         }
 
-        M("split_write");
+        Lap("split_write");
 
         Counts["LINE"] = lines;
         Counts["CIRCLE"] = circles;
@@ -308,28 +308,28 @@ internal static class LineSplit
             if (entries?.Remove(entities[i]) != true) doc.Entities.Remove(entities[i]);
         }
 
-        SortEntitiesTable table_ = doc.ModelSpace.SortEntitiesTable;
-        if (table_ != null)
+        SortEntitiesTable sortTable = doc.ModelSpace.SortEntitiesTable;
+        if (sortTable != null)
         {
             // The sort table is rebuilt without the removed entities so that no entry points at an
             // entity that has left the drawing.
-            List<(Entity Entity, ulong SortHandle)> kept = table_.Where(s => !removed.Contains(s.Entity))
+            List<(Entity Entity, ulong SortHandle)> kept = sortTable.Where(s => !removed.Contains(s.Entity))
                 .Select(s => (s.Entity, s.SortHandle)).ToList();
-            table_.Clear();
-            foreach ((Entity e, ulong h) in kept) table_.Add(e, h);
+            sortTable.Clear();
+            foreach ((Entity e, ulong h) in kept) sortTable.Add(e, h);
         }
 
-        M("split_remove");
+        Lap("split_remove");
 
         return selected;
 
-        void M(string key)
+        void Lap(string key)
         {
             Timings[key] = sw.Elapsed.TotalMilliseconds;
             sw.Restart();
         }
 
-        int Str(string s)
+        int StringId(string s)
         {
             // Ids are handed out in first-use order, so the string table's position equals its id.
             if (!strings.TryGetValue(s, out int id))
