@@ -84,8 +84,8 @@ internal static class DimensionDxfWriter
             for (int position = 0; position < buffer.Length;)
             {
                 int remaining = buffer.Length - position;
-                int line = buffer.Slice(position, remaining).IndexOf((byte)'\n');
-                int count = line < 0 ? remaining : line;
+                int newline = buffer.Slice(position, remaining).IndexOf((byte)'\n');
+                int count = newline < 0 ? remaining : newline;
                 int copy = Math.Min(count, Math.Max(0, this.line.Length - length));
                 // Only code lines and the values of codes 5 and 100 are buffered, and a 100 value
                 // only when the current handle has a direction. Other values are only counted.
@@ -98,7 +98,7 @@ internal static class DimensionDxfWriter
                 length = Math.Min(this.line.Length + 1, length + count);
                 position += count;
 
-                if (line < 0)
+                if (newline < 0)
                 {
                     break;
                 }
