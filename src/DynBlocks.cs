@@ -36,7 +36,7 @@ internal static partial class DynBlocks {
     public static int Write(ACadSharp.CadDocument doc, string path) {
         var defs = new Dictionary<string, object>();
         var unsupported = new SortedDictionary<string, int>();
-        var sets = null as Dictionary<string, Dictionary<string, ACadSharp.Objects.Evaluations.BlockParameter>>;
+        Dictionary<string, Dictionary<string, ACadSharp.Objects.Evaluations.BlockParameter>> sets = null;
         // Adds to the document-wide count and also records the name in the current block's own
         // unhandled set.
         void Unsupported(ref SortedDictionary<string, int> u, ref HashSet<string> unhandled, string name) {
@@ -49,14 +49,13 @@ internal static partial class DynBlocks {
             var rules = new List<object>();
             var actions = new List<object>();
             var unhandled = new HashSet<string>();
-            void Unsupported2(string name) => Unsupported(ref unsupported, ref unhandled, name);
+            void MarkUnsupported(string name) => Unsupported(ref unsupported, ref unhandled, name);
             var byKey = new Dictionary<string, ACadSharp.Objects.Evaluations.BlockParameter>();
             foreach (var node in graph.Nodes) {
                 if (node.Expression is ACadSharp.Objects.Evaluations.BlockParameter evalParam)
                     byKey[evalParam.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)] = evalParam;
                 switch (node.Expression) {
                     case ACadSharp.Objects.Evaluations.BlockLinearParameter p:
-                        var vs = p.ValueSet;
                         rules.Add(new {
                             id = p.Id,
                             kind = "linear",
@@ -65,13 +64,7 @@ internal static partial class DynBlocks {
                             b = Pt(p.SecondPoint),
                             k = p.BaseLocation.ToString(),
                             d = Math.Sqrt(Math.Pow(p.SecondPoint.X - p.FirstPoint.X, 2) + Math.Pow(p.SecondPoint.Y - p.FirstPoint.Y, 2)),
-                            set = vs == null ? null : new {
-                                type = vs.Type.ToString(),
-                                min = vs.Minimum,
-                                max = vs.Maximum,
-                                inc = vs.Increment,
-                                values = vs.AllowedValues
-                            }
+                            set = ValueSet(p.ValueSet)
                         });
                         break;
                     case ACadSharp.Objects.Evaluations.BlockFlipParameter p:
@@ -113,7 +106,7 @@ internal static partial class DynBlocks {
                     // instead of being exported as plain flips.
                     case ACadSharp.Objects.Evaluations.BlockFlipAction a:
                         if (Connected(a.UpdatedBaseConnection) || Connected(a.UpdatedEndConnection)) {
-                            Unsupported2("BlockFlipAction.LinkedAxis");
+                            MarkUnsupported("BlockFlipAction.LinkedAxis");
                             break;
                         }
                         actions.Add(new {
@@ -127,7 +120,7 @@ internal static partial class DynBlocks {
                     // unsupported, for the same reason.
                     case ACadSharp.Objects.Evaluations.BlockRotationAction a:
                         if (Connected(a.UpdateBaseXConnection) || Connected(a.UpdateBaseYConnection)) {
-                            Unsupported2("BlockRotationAction.LinkedBasePoint");
+                            MarkUnsupported("BlockRotationAction.LinkedBasePoint");
                             break;
                         }
                         actions.Add(new {
@@ -174,7 +167,7 @@ internal static partial class DynBlocks {
                         var typeName = node.Expression.GetType().Name;
                         // Grip nodes are ignored on purpose. Any other expression type without a
                         // case here is counted as unsupported.
-                        if (!typeName.EndsWith("Grip")) Unsupported2(typeName);
+                        if (!typeName.EndsWith("Grip")) MarkUnsupported(typeName);
                         break;
                 }
             }
